@@ -212,9 +212,9 @@ namespace Common.Utilities.FileValidation
 
                                             var timestamp = DateTime.MinValue;
                                             // A time equal to the current system time means no
-                                            // timestamp; both halves of the FILETIME must differ
-                                            // before it counts.
-                                            if (cryptProviderSigner.sftVerifyAsOf.dwHighDateTime != cryptProviderData.sftSystemTime.dwHighDateTime && cryptProviderSigner.sftVerifyAsOf.dwLowDateTime != cryptProviderData.sftSystemTime.dwLowDateTime)
+                                            // timestamp; either half of the FILETIME differing
+                                            // makes it count.
+                                            if (cryptProviderSigner.sftVerifyAsOf.dwHighDateTime != cryptProviderData.sftSystemTime.dwHighDateTime || cryptProviderSigner.sftVerifyAsOf.dwLowDateTime != cryptProviderData.sftSystemTime.dwLowDateTime)
                                             {
                                                 // FILETIME is split in two 32-bit halves; the low
                                                 // part is cast to uint so a set top bit does not
