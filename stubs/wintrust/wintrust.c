@@ -7,7 +7,9 @@
  * WinVerifyTrust checks a PE file's Authenticode signature: the PKCS#7 signature over its
  * SpcIndirectDataContent and the file's digest in that content. There is no Windows root store
  * here, so the certificate chain up to a trusted root is not checked (PKCS7_NOVERIFY), nor is the
- * time-stamp's own signature: its genTime is read as the signer's verify-as-of time.
+ * time-stamp's own signature: its genTime is read as the signer's verify-as-of time. Where the caller
+ * asks for revocation checks, a certificate is revoked when a CRL carried in the signature, signed by
+ * its issuer, lists it: the CRL distribution points on the network can't be reached from here.
  */
 #define _GNU_SOURCE
 #include <stdint.h>
@@ -105,6 +107,9 @@ typedef struct {
     CRYPT_PROVIDER_CERT cert;
 } STATE;
 
+#define WTD_REVOKE_WHOLECHAIN 1
+#define WTD_REVOCATION_CHECK_NONE 16
+#define WTD_REVOCATION_CHECK_CHAIN 64
 #define WTD_STATEACTION_VERIFY 1
 #define WTD_STATEACTION_CLOSE 2
 #define WSS_VERIFY_SPECIFIC 1
@@ -112,6 +117,7 @@ typedef struct {
 #define TRUST_E_NOSIGNATURE ((int)0x800B0100)
 #define TRUST_E_SUBJECT_FORM_UNKNOWN ((int)0x800B0003)
 #define TRUST_E_BAD_DIGEST ((int)0x80096010)
+#define CERT_E_REVOKED ((int)0x800B010C)
 #define CRYPT_E_FILE_ERROR ((int)0x80092003)
 #define OID_NESTED_SIGNATURE "1.3.6.1.4.1.311.2.4.1"
 #define OID_RFC3161_TIMESTAMP "1.3.6.1.4.1.311.3.3.1"
@@ -203,6 +209,28 @@ static int verify_signature(PKCS7 *p7, const unsigned char *file, size_t len, si
     return ok;
 }
 
+/* True when the caller asks for revocation checks and a CRL in the signature, whose signature its
+   issuer's key verifies, lists one of the signature's certificates. */
+static int revoked(WINTRUST_DATA *data, PKCS7 *p7)
+{
+    if (data->dwProvFlags & WTD_REVOCATION_CHECK_NONE ||
+        (data->fdwRevocationChecks != WTD_REVOKE_WHOLECHAIN && !(data->dwProvFlags & WTD_REVOCATION_CHECK_CHAIN)))
+        return 0;
+    STACK_OF(X509) *certs = p7->d.sign->cert;
+    for (int i = 0; i < sk_X509_CRL_num(p7->d.sign->crl); i++) {
+        X509_CRL *crl = sk_X509_CRL_value(p7->d.sign->crl, i);
+        X509 *issuer = X509_find_by_subject(certs, X509_CRL_get_issuer(crl));
+        if (!issuer || X509_CRL_verify(crl, X509_get0_pubkey(issuer)) != 1)
+            continue;
+        for (int j = 0; j < sk_X509_num(certs); j++) {
+            X509_REVOKED *entry;
+            if (X509_CRL_get0_by_cert(crl, &entry, sk_X509_value(certs, j)) == 1)
+                return 1;
+        }
+    }
+    return 0;
+}
+
 /* The state of a verified signature: its signer's certificate, and as the signer's verify-as-of
    time the genTime of its RFC 3161 time-stamp, or the system time where it has none. */
 static STATE *new_state(WINTRUST_DATA *data, PKCS7 *p7)
@@ -271,8 +299,8 @@ static int verify_file(WINTRUST_DATA *data, const unsigned char *file, size_t le
         settings->cSecondarySigs = nested;
     PKCS7 *selected = index == 0 ? primary : index <= nested ? unauthenticated_pkcs7(si, OID_NESTED_SIGNATURE, (int)index - 1, NULL) : NULL;
     int result = !selected ? TRUST_E_NOSIGNATURE
-                 : verify_signature(selected, file, len, checksum, entry, table, table_len) ? 0
-                 : TRUST_E_BAD_DIGEST;
+                 : !verify_signature(selected, file, len, checksum, entry, table, table_len) ? TRUST_E_BAD_DIGEST
+                 : revoked(data, selected) ? CERT_E_REVOKED : 0;
     if (result == 0 && settings)
         settings->dwVerifiedSigIndex = index;
     if (result == 0 && data->dwStateAction == WTD_STATEACTION_VERIFY)
