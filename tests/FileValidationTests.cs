@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using Common.Utilities.FileValidation;
 using Xunit;
 
@@ -28,6 +30,16 @@ namespace Common.Tests
             Sign("nested.dll", "stamped.dll", NestedStampTime, "-nest", "-h", "sha1");
             Sign("unstamped.dll", "unsigned.dll", null);
             Sign("now.dll", "unsigned.dll", DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+            // A certificate that the signer issued and then revoked, signed with the signer's CRL in the
+            // PKCS#7 that the later -certs and -key name in place of the signer's.
+            Run("openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "2", "-keyout", "revoked.key", "-out", "revoked.crt",
+                "-subj", "/CN=Revoked Signer", "-CA", "signer.crt", "-CAkey", "signer.key");
+            var crl = new CertificateRevocationListBuilder();
+            crl.AddEntry(X509CertificateLoader.LoadCertificateFromFile(this["revoked.crt"]));
+            var issuer = X509Certificate2.CreateFromPemFile(this["signer.crt"], this["signer.key"]);
+            File.WriteAllBytes(this["revoked.crl"], crl.Build(issuer, 1, DateTimeOffset.UtcNow.AddDays(2), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
+            Run("openssl", "crl2pkcs7", "-inform", "DER", "-in", "revoked.crl", "-certfile", "revoked.crt", "-certfile", "signer.crt", "-outform", "DER", "-out", "revoked.p7b");
+            Sign("revoked.dll", "unsigned.dll", StampTime, "-certs", "revoked.p7b", "-key", "revoked.key");
             var tampered = File.ReadAllBytes(Path.Combine(Folder, "stamped.dll"));
             tampered[1000] ^= 0xFF;
             File.WriteAllBytes(Path.Combine(Folder, "tampered.dll"), tampered);
@@ -114,9 +126,10 @@ namespace Common.Tests
 
         [Theory]
         [InlineData("tampered.dll")]
+        [InlineData("revoked.dll")]
         [InlineData("unsigned.dll")]
         [InlineData("missing.dll")]
-        public void TamperedUnsignedOrMissingFileGivesNoCertificate(string name)
+        public void TamperedRevokedUnsignedOrMissingFileGivesNoCertificate(string name)
         {
             Assert.Empty(WinTrust.LoadCertificates(files[name]));
             Assert.False(WinTrust.VerifyEmbeddedSignature(files[name]));

@@ -95,13 +95,13 @@ namespace Common.Utilities.FileValidation
                         pPolicyCallbackData = IntPtr.Zero,
                         pSIPClientData = IntPtr.Zero,
                         dwUIChoice = WTD_UI_NONE,
-                        fdwRevocationChecks = WTD_REVOKE_NONE,
+                        fdwRevocationChecks = WTD_REVOKE_WHOLECHAIN,
                         dwUnionChoice = WTD_CHOICE_FILE,
                         pFile = wtdWinTrustData,
                         dwStateAction = WTD_STATEACTION_IGNORE,
                         hWVTStateData = IntPtr.Zero,
                         pwszURLReference = IntPtr.Zero,
-                        dwProvFlags = SGNR_TYPE_TIMESTAMP,
+                        dwProvFlags = WTD_REVOCATION_CHECK_CHAIN,
                         dwUIContext = WTD_UICONTEXT_EXECUTE,
                         pSignatureSettings = IntPtr.Zero
                     };
