@@ -200,10 +200,9 @@ namespace Common.Utilities.FileValidation
                                         {
                                             var cryptProviderSignerPointer = WTHelperGetProvSignerFromChain(providerData, index, false, 0);
                                             var cryptProviderSigner = (CRYPT_PROVIDER_SGNR)Marshal.PtrToStructure(cryptProviderSignerPointer, typeof(CRYPT_PROVIDER_SGNR));
-                                            // The certificate is fetched with the signer index as
-                                            // its chain index, so signer 0 takes chain element 0,
-                                            // signer 1 element 1.
-                                            var cryptProviderCertificate = (CRYPT_PROVIDER_CERT)Marshal.PtrToStructure(WTHelperGetProvCertFromChain(cryptProviderSignerPointer, index), typeof(CRYPT_PROVIDER_CERT));
+                                            // Chain element 0 is the signer's own (leaf) certificate,
+                                            // whatever the signer index.
+                                            var cryptProviderCertificate = (CRYPT_PROVIDER_CERT)Marshal.PtrToStructure(WTHelperGetProvCertFromChain(cryptProviderSignerPointer, 0), typeof(CRYPT_PROVIDER_CERT));
                                             X509Certificate2 x509Certificate2 = null;
                                             if (cryptProviderCertificate.cbStruct > 0)
                                             {
