@@ -182,18 +182,18 @@ namespace Common.Utilities.FileValidation
                                     wvtFileData.hWVTStateData = IntPtr.Zero;
                                     Marshal.StructureToPtr(wvtFileData, wvtFileDataUnmanaged, false);
                                     result = WinVerifyTrust(hWndPointer, wgaGenericActionPointerUnmanaged, wvtFileDataUnmanaged);
-                                    if (result != 0)
-                                    {
-                                        // A signature that fails verification is skipped, and the
-                                        // remaining ones are still tried.
-                                        continue;
-                                    }
-
                                     try
                                     {
                                         // Read back to pick up the hWVTStateData that the VERIFY
-                                        // call stored in the unmanaged copy.
+                                        // call stored in the unmanaged copy, even when it failed.
                                         wvtFileData = (WINTRUST_DATA)Marshal.PtrToStructure(wvtFileDataUnmanaged, typeof(WINTRUST_DATA));
+                                        if (result != 0)
+                                        {
+                                            // A signature that fails verification is skipped, and the
+                                            // remaining ones are still tried.
+                                            continue;
+                                        }
+
                                         var providerData = WTHelperProvDataFromStateData(wvtFileData.hWVTStateData);
                                         var cryptProviderData = (CRYPT_PROVIDER_DATA)Marshal.PtrToStructure(providerData, typeof(CRYPT_PROVIDER_DATA));
                                         for (var index = 0; index < cryptProviderData.csSigners; index++)
@@ -229,7 +229,7 @@ namespace Common.Utilities.FileValidation
                                     }
                                     finally
                                     {
-                                        // Every successful VERIFY is closed with STATEACTION_CLOSE
+                                        // Every VERIFY, failed or not, is closed with STATEACTION_CLOSE
                                         // so the state data it allocated is released, even if
                                         // reading signers throws.
                                         wvtFileData.dwStateAction = WTD_STATEACTION_CLOSE;
