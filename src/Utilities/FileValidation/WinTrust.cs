@@ -63,9 +63,9 @@ namespace Common.Utilities.FileValidation
             var hWndPointer = IntPtr.Zero;
 
             // This GUID is handed to WinVerifyTrust as the action identifier; it is copied into
-            // unmanaged memory before each call.
-            var wgaGenericActionPointer = new Guid("{00AAC56B-CD44-11d0-8CC2-00C04FC295EE}");
-            var wgaGenericActionBytes = wgaGenericActionPointer.ToByteArray();
+            // unmanaged memory once, before the calls.
+            var wgaGenericAction = new Guid("{00AAC56B-CD44-11d0-8CC2-00C04FC295EE}");
+            var wgaGenericActionBytes = wgaGenericAction.ToByteArray();
 
             try
             {
@@ -77,17 +77,17 @@ namespace Common.Utilities.FileValidation
                     pgKnownSubject = IntPtr.Zero
                 };
 
-                var wtdWinTrustData = IntPtr.Zero;
+                var wfiFileInfoDataPointer = IntPtr.Zero;
 
                 try
                 {
 
                     // The allocation is sized from the file info struct because it holds that
                     // struct, which WINTRUST_DATA.pFile points at.
-                    wtdWinTrustData = Marshal.AllocHGlobal(wfiFileInfoData.cbStruct);
+                    wfiFileInfoDataPointer = Marshal.AllocHGlobal(wfiFileInfoData.cbStruct);
 
                     // Write File Info Data to pointer                
-                    Marshal.StructureToPtr(wfiFileInfoData, wtdWinTrustData, false);
+                    Marshal.StructureToPtr(wfiFileInfoData, wfiFileInfoDataPointer, false);
 
                     var wvtFileData = new WINTRUST_DATA
                     {
@@ -97,7 +97,7 @@ namespace Common.Utilities.FileValidation
                         dwUIChoice = WTD_UI_NONE,
                         fdwRevocationChecks = WTD_REVOKE_WHOLECHAIN,
                         dwUnionChoice = WTD_CHOICE_FILE,
-                        pFile = wtdWinTrustData,
+                        pFile = wfiFileInfoDataPointer,
                         dwStateAction = WTD_STATEACTION_IGNORE,
                         hWVTStateData = IntPtr.Zero,
                         pwszURLReference = IntPtr.Zero,
@@ -258,7 +258,7 @@ namespace Common.Utilities.FileValidation
                 }
                 finally
                 {
-                    Marshal.FreeHGlobal(wtdWinTrustData);
+                    Marshal.FreeHGlobal(wfiFileInfoDataPointer);
                 }
             }
             finally
