@@ -26,8 +26,7 @@ namespace Common.Utilities.FileValidation
                 {
                     // Only the first signer's time is used; it stays MinValue when that signer's
                     // verify time equals the system time.
-                    var firstCert = certificates.First();
-                    return firstCert.Value;
+                    return certificates.First().Value;
                 }
             }
             catch (Exception)

@@ -427,9 +427,7 @@ namespace Common.Utilities.FileValidation
 
                 foreach (var cert in certificates)
                 {
-                    var first = cert.Key;
-                    var second = cert.Value;
-                    if (first == null || second == DateTime.MinValue)
+                    if (cert.Key == null || cert.Value == DateTime.MinValue)
                     {
                         return false;
                     }
